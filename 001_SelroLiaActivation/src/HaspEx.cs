@@ -1,0 +1,14 @@
+using Aladdin.HASP;
+
+namespace SelroLia.Activation
+{
+    internal class HaspEx
+    {
+        public static HaspStatus Update(string updateXml)
+        {
+            string dummy = null;
+            var status = Hasp.Update(updateXml, ref dummy);
+            return status;
+        }
+    }
+}
