@@ -24,7 +24,7 @@ namespace SelroLia.Activation
         {
             uint major, minor, release;
             var status = GrdlicApi.GrdGetApiVersion(out release, out major, out minor);
-            return status != Status.GRD_OK ? null : new Version((int)major, (int)minor);
+            return status != Status.OK ? null : new Version((int)major, (int)minor);
         }
 
         public static bool SaveC2V(ZipFile zipFile, string machineName, bool forTrial)
@@ -37,7 +37,7 @@ namespace SelroLia.Activation
 
             {
                 var status = activator.CreateActivationRequest(out c2vData);
-                if (status != Status.GRD_OK)
+                if (status != Status.OK)
                     return false;
 
                 AddC2VJson(zipFile, $"host_fingerptint_{machineName}.c2v.json", "HostFingerprint", c2vData, machineName: machineName);
@@ -50,7 +50,7 @@ namespace SelroLia.Activation
                 string visibility = _visibility;
 
                 var status = GrdlicApi.GrdGetLicenseInfo(visibility, _vendorCodes, out var licensesInfo);
-                if (status == Status.GRD_OK)
+                if (status == Status.OK)
                 {
                     var root = JsonConvert.DeserializeObject<Root>(licensesInfo);
                     if (root != null && root.licenses != null)
@@ -64,7 +64,7 @@ namespace SelroLia.Activation
 
                             var id = ToUInt(license.dongleInfo.dongleId);
                             status = activator.CreateUpdateRequest(id, out c2vData);
-                            if (status != Status.GRD_OK)
+                            if (status != Status.OK)
                                 continue;
 
                             string type;
@@ -141,10 +141,10 @@ namespace SelroLia.Activation
             {
                 var c2vJson = JsonConvert.DeserializeObject<C2VJson>(Encoding.UTF8.GetString(v2cData));
                 if (c2vJson == null || c2vJson.Data == null)
-                    return grdlic.Status.GRD_ASSERT_FAILED;
+                    return grdlic.Status.ASSERT_FAILED;
 
                 if (!c2vJson.DongleModel.HasValue)
-                    return grdlic.Status.GRD_ASSERT_FAILED;
+                    return grdlic.Status.ASSERT_FAILED;
 
                 StringBuilder sb = new StringBuilder(c2vJson.Data.Count * 72);
                 foreach (var item in c2vJson.Data)
@@ -158,16 +158,16 @@ namespace SelroLia.Activation
             catch (ArgumentException)
             {
             }
-            catch (JsonSerializationException)
+            catch (JsonException)
             {
             }
 
             var status = GrdlicApi.InstallLicense(licenseData);
-            if (status != grdlic.Status.GRD_OK)
+            if (status != grdlic.Status.OK)
                 return status;
 
             if (!licenseId.HasValue)
-                return grdlic.Status.GRD_OK;
+                return grdlic.Status.OK;
 
             try
             {
@@ -177,7 +177,7 @@ namespace SelroLia.Activation
                     "\"remoteMode\": 1}";
 
                 Status _ = GrdlicApi.GrdGetLicenseInfo(visibility, _vendorCodes, out var licensesInfo);
-                if (_ == Status.GRD_OK)
+                if (_ == Status.OK)
                 {
                     var root = JsonConvert.DeserializeObject<Root>(licensesInfo);
                     if (root != null && root.licenses != null)
@@ -207,7 +207,7 @@ namespace SelroLia.Activation
             {
             }
 
-            return grdlic.Status.GRD_OK;
+            return grdlic.Status.OK;
         }
 
         public static KeyInfo GetKeyInfoFromV2C(string fileName)
@@ -244,7 +244,7 @@ namespace SelroLia.Activation
         public static void GetKeys(List<KeyInfo> keys, bool swOnly = false)
         {
             var status = GrdlicApi.GrdGetLicenseInfo(_visibility, _vendorCodes, out var licensesInfo);
-            if (status != grdlic.Status.GRD_OK)
+            if (status != grdlic.Status.OK)
                 return;
 
             var root = JsonConvert.DeserializeObject<Root>(licensesInfo);

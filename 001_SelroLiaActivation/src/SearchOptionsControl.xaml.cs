@@ -198,7 +198,7 @@ namespace SelroLia.Activation
 				if (KeyIdAsString != value && value != null)
 				{
 					Int64 val = 0;
-					var style = IsHexKey ? ( NumberStyles.HexNumber | NumberStyles.AllowWhiteSpace ) : ( NumberStyles.Number );
+					var style = IsHexKey ? ( NumberStyles.HexNumber | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite ) : ( NumberStyles.Number );
 					if (value == String.Empty || Int64.TryParse( value, style, CultureInfo.InvariantCulture, out val ))
 					{
 						KeyID = val;

@@ -278,7 +278,7 @@ namespace grdlic {
 			byte[] bytesVisibility = new byte[0];
 			if (visibility != null)
 			{
-				bytesVisibility = System.Text.Encoding.UTF8.GetBytes(visibility);
+				bytesVisibility = System.Text.Encoding.UTF8.GetBytes(visibility + "\0");
 			}
 
 			fixed (byte* _bytesVisibilityPinned = bytesVisibility)
@@ -429,11 +429,11 @@ namespace grdlic {
 			byte[] bytesVisibility = new byte[0];
 			if (visibility != null)
 			{
-				bytesVisibility = System.Text.Encoding.UTF8.GetBytes(visibility);
+				bytesVisibility = System.Text.Encoding.UTF8.GetBytes(visibility + "\0");
 			}
 
 			uint size = 0;
-			byte[] bytesRecipientHardwareFingerpint = System.Text.Encoding.UTF8.GetBytes(recipientHardwareFingerpint);
+			byte[] bytesRecipientHardwareFingerpint = System.Text.Encoding.UTF8.GetBytes(recipientHardwareFingerpint + "\0");
 			GrdProductFeaturePairInternal[] arrfeaturesList = new GrdProductFeaturePairInternal[featuresList.Length];
 			int i = 0;
 			while (i < featuresList.Length)
@@ -504,7 +504,7 @@ namespace grdlic {
 			byte[] bytesVisibility = null;
 			if (visibility != null)
 			{
-				bytesVisibility = System.Text.Encoding.UTF8.GetBytes(visibility);
+				bytesVisibility = System.Text.Encoding.UTF8.GetBytes(visibility + "\0");
 			}
 
 			fixed (byte* _bytesVisibilityPinned = bytesVisibility)
@@ -544,7 +544,7 @@ namespace grdlic {
 			byte[] bytesVisibility = new byte[0];
 			if (visibilityJson != null)
 			{
-				bytesVisibility = System.Text.Encoding.UTF8.GetBytes(visibilityJson);
+				bytesVisibility = System.Text.Encoding.UTF8.GetBytes(visibilityJson + "\0");
 			}
 
 			fixed (byte* _bytesVisibilityPinned = bytesVisibility)
@@ -576,7 +576,7 @@ namespace grdlic {
 			byte[] bytesVisibility = new byte[0];
 			if (visibilityJson != null)
 			{
-				bytesVisibility = System.Text.Encoding.UTF8.GetBytes(visibilityJson);
+				bytesVisibility = System.Text.Encoding.UTF8.GetBytes(visibilityJson + "\0");
 			}
 
 			fixed (byte* _bytesVisibilityPinned = bytesVisibility)
@@ -632,6 +632,44 @@ namespace grdlic {
 				if (m_handle != uint.MaxValue)
 				{
 					Logout();
+				}
+			}
+
+			public unsafe Status Login(VendorCodes codes, string visibility)
+			{
+				if (GrdFeatureLoginInvoker == null)
+				{
+					System.Type[] paramTypes = new System.Type[4];
+					paramTypes[0] = typeof(uint);
+					paramTypes[1] = typeof(System.IntPtr);
+					paramTypes[2] = typeof(System.IntPtr);
+					paramTypes[3] = typeof(System.IntPtr);
+					GrdFeatureLoginInvoker = new PlatformInvoker("GrdFeatureLogin", GrdDllName, typeof(Status), paramTypes, System.Runtime.InteropServices.CallingConvention.Winapi, System.Runtime.InteropServices.CharSet.Auto);
+				}
+
+				if (codes == null)
+				{
+					return Status.INVALID_PARAMETER;
+				}
+
+				GrdVendorCodes _rawCodes = getRawVendorCodes(codes);
+				byte[] bytesVisibility = new byte[0];
+				if (visibility != null)
+				{
+					bytesVisibility = System.Text.Encoding.UTF8.GetBytes(visibility + "\0");
+				}
+
+				uint handle = uint.MaxValue;
+				fixed (byte* _bytesVisibilityPinned = bytesVisibility)
+				{
+					Status retval = (Status)GrdFeatureLoginInvoker.Invoke((new System.Object[] { m_number, new System.IntPtr((void*)&_rawCodes), new System.IntPtr((void*)_bytesVisibilityPinned), new System.IntPtr((void*)&handle) }));
+					if (retval != Status.OK)
+					{
+						return retval;
+					}
+
+					m_handle = handle;
+					return Status.OK;
 				}
 			}
 
@@ -1029,7 +1067,7 @@ namespace grdlic {
 			public LicenseActivator(string host, int port)
 			{
 				m_host = host;
-				m_hostBuf = System.Text.Encoding.UTF8.GetBytes(m_host);
+				m_hostBuf = System.Text.Encoding.UTF8.GetBytes(m_host + "\0");
 				m_port = (uint)port;
 			}
 
@@ -1072,7 +1110,7 @@ namespace grdlic {
 					return Status.INVALID_PARAMETER;
 				}
 
-				byte[] bytesSerialNumber = System.Text.Encoding.UTF8.GetBytes(serialNumber);
+				byte[] bytesSerialNumber = System.Text.Encoding.UTF8.GetBytes(serialNumber + "\0");
 				fixed (byte* _bytesSerialNumberPinned = bytesSerialNumber)
 				{
 					Status retval = (Status)GrdLicenseCheckSerialNumberFormatInvoker.Invoke((new System.Object[] { new System.IntPtr((void*)_bytesSerialNumberPinned) }));
@@ -1100,7 +1138,7 @@ namespace grdlic {
 				}
 
 				CustomerInfoRaw rawCustomerInfo = GetRawCustomerInfo(customerInfo);
-				byte[] bytesSerialNumber = System.Text.Encoding.UTF8.GetBytes(serialNumber);
+				byte[] bytesSerialNumber = System.Text.Encoding.UTF8.GetBytes(serialNumber + "\0");
 				fixed (byte* _bytesSerialNumberPinned = bytesSerialNumber)
 				{
 					fixed (byte* _m_hostBufPinned = m_hostBuf)
@@ -1260,7 +1298,7 @@ namespace grdlic {
 				}
 
 				CustomerInfoRaw rawCustomerInfo = GetRawCustomerInfo(customerInfo);
-				byte[] bytesSerialNumber = System.Text.Encoding.UTF8.GetBytes(serialNumber);
+				byte[] bytesSerialNumber = System.Text.Encoding.UTF8.GetBytes(serialNumber + "\0");
 				Status retval = Status.OK;
 				uint size = 0;
 				byte* outResponsePtr;
@@ -1406,7 +1444,7 @@ namespace grdlic {
 					donorLicense = new byte[0];
 				}
 
-				byte[] bytesRecipientHardwareFingerpint = System.Text.Encoding.UTF8.GetBytes(recipientHardwareFingerpint);
+				byte[] bytesRecipientHardwareFingerpint = System.Text.Encoding.UTF8.GetBytes(recipientHardwareFingerpint + "\0");
 				Status retval = Status.OK;
 				uint size = 0;
 				byte* recipientLicensePtr;
@@ -1450,7 +1488,7 @@ namespace grdlic {
 					return Status.INVALID_PARAMETER;
 				}
 
-				byte[] bytesSerialNumber = System.Text.Encoding.UTF8.GetBytes(serialNumber);
+				byte[] bytesSerialNumber = System.Text.Encoding.UTF8.GetBytes(serialNumber + "\0");
 				fixed (byte* _bytesSerialNumberPinned = bytesSerialNumber)
 				{
 					fixed (byte* _m_hostBufPinned = m_hostBuf)
