@@ -140,7 +140,7 @@ namespace grdlic {
 				char last = path[path.Length - 1];
 				if (last != '\\' && last != '/')
 				{
-					path += "\\";
+					path += System.IO.Path.DirectorySeparatorChar;
 				}
 			}
 
@@ -154,7 +154,7 @@ namespace grdlic {
 				char last = pathToNativeLib[pathToNativeLib.Length - 1];
 				if (last != '\\' && last != '/')
 				{
-					pathToNativeLib += "\\";
+					pathToNativeLib += System.IO.Path.DirectorySeparatorChar;
 				}
 			}
 
