@@ -57,9 +57,10 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void ApplyV2CRefusesAnUnknownTypeAndALicenceWithoutId()
+        public void ApplyV2CRefusesAnUnknownTypeCorruptDataAndALicenceWithoutId()
         {
             Assert.Equal(Status.ASSERT_FAILED, Apply("unknown.json", V2C(5, "UpdateSomething", Licence(5, 1, "0x400"))));
+            Assert.Equal((Status)15, Apply("corrupt.json", new JObject { ["Id"] = 5, ["Type"] = "UpdateGuardantDL", ["Data"] = new JArray("bGljZW5%zZUlk") }.ToString()));
             Assert.Equal((Status)15, Apply("noid.lic", "dongleId=5\n"));
             Assert.Empty(Keys());
         }

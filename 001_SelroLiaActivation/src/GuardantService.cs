@@ -158,6 +158,9 @@ namespace SelroLia.Activation
             catch (ArgumentException)
             {
             }
+            catch (FormatException)
+            {
+            }
             catch (JsonException)
             {
             }
@@ -185,14 +188,14 @@ namespace SelroLia.Activation
                         {
                             if (license.isBroken != 0)
                                 throw new InvalidOperationException($"isBroken = {license.isBroken}");
-                            if (license.flagsAsFields.timerError)
+                            if (license.flagsAsFields != null && license.flagsAsFields.timerError)
                                 throw new InvalidOperationException($"timerError = {license.flagsAsFields.timerError}");
                             if (license.dongleInfo != null)
                             {
                                 GrdFirmwareState state = (GrdFirmwareState)license.dongleInfo.firmwareState;
                                 if ((state & _firmwareStateBadFlags) != 0)
                                     throw new InvalidOperationException($"firmwareState = {license.dongleInfo.firmwareState}");
-                                if (license.flagsAsFields.isVtcSupported)
+                                if (license.flagsAsFields != null && license.flagsAsFields.isVtcSupported)
                                     if (!license.flagsAsFields.isVtcEnabled || (state & GrdFirmwareState.GRD_FIRMWARE_STATE_VTC_RUNNING) == 0)
                                         throw new InvalidOperationException($"isVtcEnabled = {license.flagsAsFields.isVtcEnabled}, " +
                                             $"firmwareState = {license.dongleInfo.firmwareState}");
