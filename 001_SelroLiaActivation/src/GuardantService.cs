@@ -47,9 +47,7 @@ namespace SelroLia.Activation
                 return true;
 
             {
-                string visibility = _visibility;
-
-                var status = GrdlicApi.GrdGetLicenseInfo(visibility, _vendorCodes, out var licensesInfo);
+                var status = GrdlicApi.GrdGetLicenseInfo(_visibility, _vendorCodes, out var licensesInfo);
                 if (status == Status.OK)
                 {
                     var root = JsonConvert.DeserializeObject<Root>(licensesInfo);
@@ -179,8 +177,8 @@ namespace SelroLia.Activation
                     $"\"dongleModel\": {(dongleModel.HasValue ? (int)dongleModel.Value : 0x480)}, " +
                     "\"remoteMode\": 1}";
 
-                Status _ = GrdlicApi.GrdGetLicenseInfo(visibility, _vendorCodes, out var licensesInfo);
-                if (_ == Status.OK)
+                status = GrdlicApi.GrdGetLicenseInfo(visibility, _vendorCodes, out var licensesInfo);
+                if (status == Status.OK)
                 {
                     var root = JsonConvert.DeserializeObject<Root>(licensesInfo);
                     if (root != null && root.licenses != null)
@@ -220,14 +218,13 @@ namespace SelroLia.Activation
             if (c2vJson == null || c2vJson.Data == null)
                 return null;
 
-            var isGuardant = true;
             var isHw = c2vJson.DongleModel != null && c2vJson.DongleModel == DongleModel.GRD_HASP4_HL;
 
             return new KeyInfo
             {
                 Id = c2vJson.Id,
                 MachineName = c2vJson.MachineName,
-                IsGuardant = isGuardant,
+                IsGuardant = true,
                 IsHardware = isHw
             };
         }
