@@ -7,8 +7,7 @@ namespace SelroLia.Activation
         public static HaspStatus Update(string updateXml)
         {
             string dummy = null;
-            var status = Hasp.Update(updateXml, ref dummy);
-            return status;
+            return Hasp.Update(updateXml, ref dummy);
         }
     }
 }

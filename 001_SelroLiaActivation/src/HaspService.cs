@@ -63,7 +63,7 @@ namespace SelroLia.Activation
 						{
 							if (attributeNode.Name == "version")
 							{
-								string versionString = attributeNode.FirstChild?.Value?.ToString();
+								string versionString = attributeNode.FirstChild?.Value;
 								Version curVersion;
 								if (!String.IsNullOrEmpty(versionString) && Version.TryParse(versionString, out curVersion))
 								{
@@ -268,7 +268,7 @@ namespace SelroLia.Activation
 								{
 									if (license_type.Name == "license_type")
 									{
-										string str = license_type.FirstChild?.Value?.ToString();
+										string str = license_type.FirstChild?.Value;
 										if (String.IsNullOrEmpty(str) || str != "trial")
 											break;
 										else
