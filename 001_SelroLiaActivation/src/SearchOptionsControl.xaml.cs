@@ -431,7 +431,7 @@ namespace SelroLia.Activation
 								result.Append( company );
 								result.Append( '\\' );
 								result.Append( regKeyProduct );
-								return s_productRegistryPath = result.ToString(); ;
+								return s_productRegistryPath = result.ToString();
 							}
 						}
 					}
@@ -511,27 +511,27 @@ namespace SelroLia.Activation
 					// Считывание настроек выбранного продукта
 					if (IsProductSet)
 					{
-						using (var wowKey = readKey.OpenSubKey( ProductRegistryPath ))
+						using (var productKey = readKey.OpenSubKey( ProductRegistryPath ))
 						{
-							CurrentUserForProduct.TryLoad( wowKey );
+							CurrentUserForProduct.TryLoad( productKey );
 						}
 
-						using (var wowKey = allKey.OpenSubKey( ProductRegistryPath ))
+						using (var productKey = allKey.OpenSubKey( ProductRegistryPath ))
 						{
-							LocalMachineForProduct.TryLoad( wowKey );
-							ProductName = wowKey?.GetValue( "SetupProductName" ) as string;
+							LocalMachineForProduct.TryLoad( productKey );
+							ProductName = productKey?.GetValue( "SetupProductName" ) as string;
 						}
 					}
 
 					// Считывание общих настроек
-					using (var wowKey = readKey.OpenSubKey( sharedRegistryPath ))
+					using (var sharedKey = readKey.OpenSubKey( sharedRegistryPath ))
 					{
-						CurrentUser.TryLoad( wowKey );
+						CurrentUser.TryLoad( sharedKey );
 					}
 
-					using (var wowKey = allKey.OpenSubKey( sharedRegistryPath ))
+					using (var sharedKey = allKey.OpenSubKey( sharedRegistryPath ))
 					{
-						LocalMachine.TryLoad( wowKey );
+						LocalMachine.TryLoad( sharedKey );
 					}
 
 					using (var wow6432Key = allKey.OpenSubKey( sharedRegistryWow6432Path ))
@@ -577,9 +577,9 @@ namespace SelroLia.Activation
 		{
 			using ( var currentUser = RegistryKey.OpenBaseKey( RegistryHive.CurrentUser, RegistryView.Registry64 ) )
 			{
-				using ( var wowKey = currentUser.CreateSubKey( sharedRegistryPath ) )
+				using ( var sharedKey = currentUser.CreateSubKey( sharedRegistryPath ) )
 				{
-					CurrentUser.Apply( wowKey );
+					CurrentUser.Apply( sharedKey );
 
 					if ( IsProductSet )
 					{
@@ -603,9 +603,9 @@ namespace SelroLia.Activation
 						}
 					}
 
-					using ( var wowKey = allUser.CreateSubKey( sharedRegistryPath ) )
+					using ( var sharedKey = allUser.CreateSubKey( sharedRegistryPath ) )
 					{
-						LocalMachine.Apply( wowKey );
+						LocalMachine.Apply( sharedKey );
 					}
 
 					using ( var wow6432Key = allUser.CreateSubKey( sharedRegistryWow6432Path ) )
