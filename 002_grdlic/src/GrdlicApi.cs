@@ -246,7 +246,7 @@ namespace grdlic {
 			byte[] buf = new byte[1024];
 			fixed (byte* _bufPinned = buf)
 			{
-				Status retval = (Status)GrdGetErrorMessageInvoker.Invoke((new System.Object[] { (int)error, (int)lang, new System.IntPtr((void*)_bufPinned), 1024 }));
+				Status retval = (Status)GrdGetErrorMessageInvoker.Invoke((new System.Object[] { (int)error, (int)lang, new System.IntPtr((void*)_bufPinned), buf.Length }));
 				if (retval == Status.OK)
 				{
 					message = GetStringFromByteArray(_bufPinned);
